@@ -51,18 +51,18 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             try
             {
                 dal.InitializeConnection(
-                    settingsService.GetValueString(SettingType.EncryptionKey),
-                    settingsService.GetValueString(SettingType.APIKey),
-                    settingsService.GetValueString(SettingType.SaleId),
-                    settingsService.GetValueConnectionType(SettingType.ConnectionType),
-                    settingsService.GetValueString(SettingType.LocalDevice),
-                    settingsService.GetValueString(SettingType.KeyID),
-                    settingsService.GetValueString(SettingType.Password)
+                    settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_ENVIRONMENT),
+                    settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_API_KEY_ID),
+                    settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_PROCESSOR_MERCHANT_ID),
+                    settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE),
+                    settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_IP_ADDRESS),
+                    settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_KEY_IDENTIFIER),
+                    settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_PASSWORD)
                     );
 
                 // This ping sets connectionStatus, which IsPairedAsync and PairDeviceAsync read
                 // later.
-                await PingService(settingsService.GetValueConnectionType(SettingType.ConnectionType)); //Hard connect to update the connectionStatus
+                await PingService(settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE)); //Hard connect to update the connectionStatus
             }
             catch (Exception e)
             {
@@ -110,7 +110,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         public async Task<ConnectionStatus> GetConnectionStatusAsync()
         {
             Logger.Log(LoggingLevel.InfoLight, "GetConnectionStatusAsync()");
-            await PingService(settingsService.GetValueConnectionType(SettingType.ConnectionType));
+            await PingService(settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE));
             return connectionStatus;
         }
 
@@ -156,11 +156,11 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 ConnectionStatus tempStatus = ConnectionStatus.Down;
                 // A failed first check is retried once with the same account code, 1000 timeout
                 // and connection type; only two failures report Terminated.
-                if (await dal.DiagnosticsAsync(settingsService.GetValueString(SettingType.AccountCode), 1000, connectionType))
+                if (await dal.DiagnosticsAsync(settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), 1000, connectionType))
                 {
                     tempStatus = ConnectionStatus.Connected;
                 }
-               else if (await dal.DiagnosticsAsync(settingsService.GetValueString(SettingType.AccountCode), 1000, connectionType))
+               else if (await dal.DiagnosticsAsync(settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), 1000, connectionType))
                 {
                     tempStatus = ConnectionStatus.Connected;
                 }
@@ -203,23 +203,23 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             // lastConnectionType is updated before the reconnect, so if InitAsync throws, the next
             // call sees no type change and does not reconnect again for it.
-            if (lastConnectionType != settingsService.GetValueConnectionType(SettingType.ConnectionType))
+            if (lastConnectionType != settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE))
             {
-                lastConnectionType = settingsService.GetValueConnectionType(SettingType.ConnectionType);
+                lastConnectionType = settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE);
                 Logger.Log(LoggingLevel.Verbose, "wrong setting, reconnecting");
                 // The reconnect runs before the required-field checks below, so InitAsync gets the
                 // new settings even when some of them are empty.
                 await TerminateAsync();
                 await InitAsync();
             }
-            if (settingsService.GetValueConnectionType(SettingType.ConnectionType) == ConnectionType.Cloud)
+            if (settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE) == ConnectionType.CLOUD)
             {
-                if (string.IsNullOrEmpty(settingsService.GetValueString(SettingType.APIKey)))
+                if (string.IsNullOrEmpty(settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_API_KEY_ID)))
                     throw new EAException(EAException.EAErrorCode.WrongConnectionSettings, $"APIkey is missing");
             }
-            else if (settingsService.GetValueConnectionType(SettingType.ConnectionType) == ConnectionType.Local)
+            else if (settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE) == ConnectionType.LOCAL)
             {
-                if (string.IsNullOrEmpty(settingsService.GetValueString(SettingType.LocalDevice)) || string.IsNullOrEmpty(settingsService.GetValueString(SettingType.KeyID)) || string.IsNullOrEmpty(settingsService.GetValueString(SettingType.Password)))
+                if (string.IsNullOrEmpty(settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_IP_ADDRESS)) || string.IsNullOrEmpty(settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_KEY_IDENTIFIER)) || string.IsNullOrEmpty(settingsService.GetValueString(SettingType.EXTERNAL_TERMINAL_PASSWORD)))
                     throw new EAException(EAException.EAErrorCode.WrongConnectionSettings, $"ip, keyid or password is missing");
                 // Local settings pass the field checks but the connection has no encryption
                 // details yet, so it is rebuilt once.

@@ -39,9 +39,9 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             {
                 this.eaManagement = eaManagement as EAManagement;
                 requestConstructor = new RequestConstructor();
-                // The transaction timeout is read once, when the object is built. Changing the
+                // The receipt line width is read once, when the object is built. Changing the
                 // setting later does not affect an existing instance.
-                responseConstructor = new ResponseConstructor(this.eaManagement.settingsService.GetValueInt(SettingType.AdyenTransactionTimeout));
+                responseConstructor = new ResponseConstructor(this.eaManagement.settingsService.GetValueInt(SettingType.EXTERNAL_TERMINAL_RECEIPT_WIDTH));
             }
             else
             {
@@ -64,12 +64,12 @@ namespace MelveDex.Engine.Plugin.AdyenCom
 
                 // The connection type is read once and used for both the ping and the send, so
                 // both go over the same link.
-                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.ConnectionType);
+                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE);
                 await eaManagement.PingService(connectionType);
 
                 PublishProgressUpdate("Sending purchase request");
                 Logger.Log(LoggingLevel.Debug, purchaseRequest.ToString());
-                SaleToPOIRequest request = requestConstructor.ConstructPaymentRequest(purchaseRequest, eaManagement.settingsService.GetValueString(SettingType.POIID), eaManagement.settingsService.GetValueString(SettingType.SaleID));
+                SaleToPOIRequest request = requestConstructor.ConstructPaymentRequest(purchaseRequest, eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_ID_ADYENCOM));
 
                 //Send request and recieve response
                 var result = await eaManagement.dal.ProcessTransactionAsync(request, connectionType);
@@ -113,10 +113,10 @@ namespace MelveDex.Engine.Plugin.AdyenCom
 
                 await ValidateRequestDataAsync(preAuthRequest);
                 // Unlike purchase, refund and void, no PingService call is made before sending.
-                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.ConnectionType);
+                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE);
                 SaleToPOIRequest preAuthMessageRequest = requestConstructor.ConstructPreAuthRequest(preAuthRequest,
-                    eaManagement.settingsService.GetValueString(SettingType.POIID),
-                    eaManagement.settingsService.GetValueString(SettingType.SaleID),
+                    eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE),
+                    eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_ID_ADYENCOM),
                     string.Empty);
                 
                 var result = await eaManagement.dal.ProcessTransactionAsync(preAuthMessageRequest, connectionType);
@@ -152,13 +152,13 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 //Validating input data
                 await ValidateRequestDataAsync(refundRequest);
 
-                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.ConnectionType);
+                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE);
                 await eaManagement.PingService(connectionType);
 
                 //Sending refund request
                 PublishProgressUpdate("Sending refund request");
                 Logger.Log(LoggingLevel.Debug, refundRequest.ToString());
-                SaleToPOIRequest request = requestConstructor.ConstructRefundRequest(refundRequest, eaManagement.settingsService.GetValueString(SettingType.POIID), eaManagement.settingsService.GetValueString(SettingType.SaleID));
+                SaleToPOIRequest request = requestConstructor.ConstructRefundRequest(refundRequest, eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_ID_ADYENCOM));
                 //Send request and recieve response
                 var result = await eaManagement.dal.ProcessTransactionAsync(request, connectionType);
                 PublishProgressUpdate("Received refund response");
@@ -189,13 +189,13 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 //Validating input data
                 await ValidateRequestDataAsync(voidRequest);
 
-                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.ConnectionType);
+                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE);
                 await eaManagement.PingService(connectionType);
 
                 //Sending void request
                 PublishProgressUpdate("Sending void request");
                 Logger.Log(LoggingLevel.Debug, voidRequest.ToString());
-                SaleToPOIRequest request = requestConstructor.ConstructVoidRequest(voidRequest, eaManagement.settingsService.GetValueString(SettingType.POIID), eaManagement.settingsService.GetValueString(SettingType.SaleID));
+                SaleToPOIRequest request = requestConstructor.ConstructVoidRequest(voidRequest, eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_ID_ADYENCOM));
                 //Send request and recieve response
                 var result = await eaManagement.dal.ProcessTransactionAsync(request, connectionType);
                 PublishProgressUpdate("Received void response");
@@ -230,7 +230,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             try
             {
                 await eaManagement.ValidateSettingsAsync();
-                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.ConnectionType);
+                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE);
                 await eaManagement.PingService(connectionType);
 
                 PublishProgressUpdate("Sending get transaction request");
@@ -238,7 +238,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 // compared after the response arrives.
                 Logger.Log(LoggingLevel.Debug, "EFTTransactionId=" + EFTTransactionId);
                 //Constructing request
-                SaleToPOIRequest request = requestConstructor.ConstructGetTransactionRequest(eaManagement.settingsService.GetValueString(SettingType.POIID), eaManagement.settingsService.GetValueString(SettingType.SaleID));
+                SaleToPOIRequest request = requestConstructor.ConstructGetTransactionRequest(eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_ID_ADYENCOM));
                 //Send request and recieve response
                 var result = await eaManagement.dal.ProcessTransactionAsync(request, connectionType);
                 PublishProgressUpdate("Received get transaction response");
@@ -277,7 +277,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             try
             {
                 await eaManagement.ValidateSettingsAsync();
-                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.ConnectionType);
+                ConnectionType connectionType = eaManagement.settingsService.GetValueConnectionType(SettingType.EXTERNAL_TERMINAL_CONNECTION_TYPE);
                 // Here the connection type is used only for the ping. The raw call takes no
                 // connection type.
                 await eaManagement.PingService(connectionType);
@@ -285,7 +285,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 PublishProgressUpdate("Sending get raw last transaction request");
 
                 //Constructing request
-                SaleToPOIRequest request = requestConstructor.ConstructGetTransactionRequest(eaManagement.settingsService.GetValueString(SettingType.POIID), eaManagement.settingsService.GetValueString(SettingType.SaleID));
+                SaleToPOIRequest request = requestConstructor.ConstructGetTransactionRequest(eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_ID_ADYENCOM));
                 //Send request and recieve response
                 var result = await eaManagement.dal.ProcessTransactionRawAsync(request);
                 PublishProgressUpdate("Received get raw last transaction response");
@@ -319,7 +319,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 PublishProgressUpdate("Sending cancel request");
 
                 //Constructing request
-                SaleToPOIRequest request = requestConstructor.ConstructCancelRequest(eaManagement.settingsService.GetValueString(SettingType.POIID), eaManagement.settingsService.GetValueString(SettingType.SaleID));
+                SaleToPOIRequest request = requestConstructor.ConstructCancelRequest(eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), eaManagement.settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_ID_ADYENCOM));
 
                 //Send request and recieve response
                 await eaManagement.dal.ProcessTransactionRawAsync(request);

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using MelveDex.Engine.Domain.ExternalAccessoryManagement;
 using MelveDex.Engine.Domain.Services;
 using MelveDex.Engine.Plugin.AdyenCom.COM;
 
@@ -12,7 +13,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         /// <summary>
         /// The timeout argument is not used; diagnostics always get 2000.
         /// </summary>
-        public static async Task<bool> CheckConnection(DAL dal, string terminalId, int timeout)
+        public static async Task<bool> CheckConnection(DAL dal, string terminalId, int timeout, ConnectionType connectionType)
         {
             return await Task.Run(async () =>
             {
@@ -24,7 +25,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     try
                     {
-                        if (await dal.DiagnosticsAsync(terminalId, 2000))
+                        if (await dal.DiagnosticsAsync(terminalId, 2000, connectionType))
                         {
                             isOnline = true;
                             Logger.Log(LoggingLevel.Information, "Reconnection was successful");

@@ -136,7 +136,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             {
                 if (ex is System.Net.WebException &&
                     ex.Message.Contains("The operation has timed out."))
-                    throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.EXTERNALTERMINAL_TIMEOUT, string.Format("DAL exception {0}", ex), ex);
+                    throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.RequestTimeout, string.Format("DAL exception {0}", ex), ex);
 
                 throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_PROCESS_ERROR, string.Format("DAL exception {0}", ex), ex);
 
