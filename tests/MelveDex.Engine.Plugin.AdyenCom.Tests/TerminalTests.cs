@@ -49,9 +49,12 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Tests
         {
             EAManagement plugin = TerminalFixture.Plugin();
             await plugin.InitAsync();
+            var statuses = new List<ConnectionStatus>();
+            plugin.ConnectionStatusChanged += statuses.Add;
 
             Assert.True(await plugin.UnpairDeviceAsync());
 
+            Assert.Equal(new[] { ConnectionStatus.Terminated }, statuses);
             Assert.False(await plugin.IsPairedAsync());
         }
 
