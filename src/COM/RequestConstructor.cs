@@ -115,12 +115,11 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                     (saleMessage.MessagePayload as PaymentRequest).PaymentTransaction.AmountsReq.CashBackAmount = requestData.AmountBreakdown.CashbackAmount;
                 }
 
-                // When gratuity is asked for, this overwrites the whole shopperReference,
-                // recurringContract and authorisationType string built above, so only the tender
-                // option is sent.
+                // When gratuity is asked for, the tender option is added to the shopperReference,
+                // recurringContract and authorisationType string built above.
                 if (requestData.AskGratuity)
                 {
-                    (saleMessage.MessagePayload as PaymentRequest).SaleData.SaleToAcquirerData = "tenderOption=AskGratuity";
+                    (saleMessage.MessagePayload as PaymentRequest).SaleData.SaleToAcquirerData += "&tenderOption=AskGratuity";
                 }
 
                 return saleMessage;

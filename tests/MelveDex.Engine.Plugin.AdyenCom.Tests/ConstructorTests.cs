@@ -166,7 +166,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Tests
         }
 
         [Fact]
-        public void A_pre_auth_asks_for_a_recurring_contract_unless_gratuity_replaces_it()
+        public void A_pre_auth_asks_for_a_recurring_contract_and_keeps_it_when_gratuity_is_asked_for()
         {
             var requests = new RequestConstructor();
             var preAuth = new PurchaseRequest { TransactionId = "T7", AmountBreakdown = new AmountBreakdown { TotalAmount = 20m, CashbackAmount = 5m, CurrencyCode = CurrencyCode.NOK } };
@@ -177,7 +177,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Tests
 
             preAuth.AskGratuity = true;
             payment = (PaymentRequest)requests.ConstructPreAuthRequest(preAuth, "POI", "SALE").MessagePayload;
-            Assert.Equal("tenderOption=AskGratuity", payment.SaleData.SaleToAcquirerData);
+            Assert.Equal("shopperReference=T7&recurringContract=RECURRING&authorisationType=PreAuth&tenderOption=AskGratuity", payment.SaleData.SaleToAcquirerData);
         }
     }
 }
