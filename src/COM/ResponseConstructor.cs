@@ -267,7 +267,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                 TransactionType = string.IsNullOrEmpty(paymentResult.PaymentType) ? type : GetTransactionType(paymentResult.PaymentType),
                 AuthorizationStatus = AuthorizationStatus.CancelButContinue,
                 ResultCode = GetResultCode(response.Result),
-                MaskedCardNumber = paymentResult.PaymentInstrumentData.CardData?.MaskedPAN
+                MaskedCardNumber = paymentResult.PaymentInstrumentData?.CardData?.MaskedPAN
             };
         }
 
@@ -361,20 +361,20 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             {
                 foreach (OutputText outputText in adyenReceipt.OutputContent.OutputText)
                 {
-                    string[] outputTextArray = HttpUtility.UrlDecode(outputText.Text).Split(new[] { '=', '&' });
+                    string[] outputTextArray = outputText.Text.Split(new[] { '=', '&' });
                     for (int i = 0; i < outputTextArray.Length; i++)
                     {
                         if (outputTextArray[i] == "name")
                         {
                             // The index is advanced past the consumed value so that the value is
                             // not tested as a key.
-                            name = outputTextArray[++i];
+                            name = HttpUtility.UrlDecode(outputTextArray[++i]);
                             continue;
                         }
 
                         if (outputTextArray[i] == "value")
                         {
-                            receipt = ReceiptService.AlignLineAndCreateLine(name, outputTextArray[++i], this.receiptWidth, receipt, ref msg);
+                            receipt = ReceiptService.AlignLineAndCreateLine(name, HttpUtility.UrlDecode(outputTextArray[++i]), this.receiptWidth, receipt, ref msg);
                         }
                     }
                 }

@@ -113,7 +113,7 @@ namespace PaymentTerminal
                 Response = aborted ? new Response { Result = "Failure", ErrorCondition = "Aborted", AdditionalResponse = "message=Transaction+aborted" } : Success(),
                 SaleData = new SaleData { SaleTransactionID = payment.SaleData.SaleTransactionID },
                 POIData = new POIData { POITransactionID = new TransactionIdentification { TransactionID = id, TimeStamp = DateTime.Now } },
-                PaymentResult = new PaymentResult { PaymentType = paymentType, PaymentInstrumentData = new PaymentInstrumentData() }
+                PaymentResult = new PaymentResult { PaymentType = paymentType }
             };
             if (!aborted)
             {
@@ -121,11 +121,14 @@ namespace PaymentTerminal
                 const string card = "541333 **** 9999";
                 response.PaymentResult.AmountsResp = new AmountsResp { Currency = amounts.Currency, AuthorizedAmount = amounts.RequestedAmount, CashBackAmount = amounts.CashBackAmount };
                 response.PaymentResult.AuthenticationMethod = new[] { "OfflinePIN" };
-                response.PaymentResult.PaymentInstrumentData.CardData = new CardData
+                response.PaymentResult.PaymentInstrumentData = new PaymentInstrumentData
                 {
-                    MaskedPAN = card,
-                    PaymentBrand = "mc",
-                    PaymentToken = payment.SaleData.TokenRequestedType == null ? null : new PaymentToken { TokenValue = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)) }
+                    CardData = new CardData
+                    {
+                        MaskedPAN = card,
+                        PaymentBrand = "mc",
+                        PaymentToken = payment.SaleData.TokenRequestedType == null ? null : new PaymentToken { TokenValue = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)) }
+                    }
                 };
                 var lines = new List<(string, string)> { ("Terminal", terminalId), ("Card", card), ("Type", paymentType), ("Total", Money(amounts.Currency, amounts.RequestedAmount)) };
                 if (amounts.CashBackAmount > 0)
