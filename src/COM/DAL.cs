@@ -200,9 +200,12 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 
                 SaleToPOIRequest saleToPoiDiagnosticsRequest = saleToPoiMessage;
 
+                // The diagnostics timeout holds for this request alone; the configured one is put
+                // back after it.
+                Client clientDiagnostics = client;
+                int configuredTimeout = clientDiagnostics.Config.Timeout;
                 try
                 {
-                    Client clientDiagnostics = client;
                     clientDiagnostics.Config.Timeout = timeout;
                     PosPaymentCloudApi posPaymentCloudApiDiagnostics = new PosPaymentCloudApi(client);
                     SaleToPOIResponse saleToPoiResponse = await ProcessTransactionAsync(saleToPoiDiagnosticsRequest, type);
@@ -240,6 +243,10 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                     Logger.Log(LoggingLevel.Error, "Exception thrown when sending Diagnostics request, message=" + ex.Message);
                     throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.EXTERNALTERMINAL_UNREACHABLE, "Exception thrown when sending Diagnostics request, message=" + ex.Message, ex);
                 }
+                finally
+                {
+                    clientDiagnostics.Config.Timeout = configuredTimeout;
+                }
 
                 return success;
             });
@@ -248,6 +255,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
         public void CloseConnection()
         {
             client = null;
+            ConnectionConfigSuccess = false;
         }
 
         private void OnLogReceived(string message)

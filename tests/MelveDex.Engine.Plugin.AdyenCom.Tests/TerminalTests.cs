@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using Adyen.EcommLibrary;
 using MelveDex.Engine.Domain.EFT;
 using MelveDex.Engine.Domain.ExternalAccessoryManagement;
+using MelveDex.Engine.Plugin.AdyenCom.COM;
 using Xunit;
 
 namespace MelveDex.Engine.Plugin.AdyenCom.Tests
@@ -204,9 +207,23 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Tests
         }
 
         [Fact]
+        public async Task A_purchase_waits_for_the_card_after_the_connection_check()
+        {
+            var request = new PurchaseRequest { TransactionId = "SALE-S", AmountBreakdown = new AmountBreakdown { TotalAmount = 9m, CurrencyCode = CurrencyCode.EUR } };
+
+            TransactionResponse response = await TerminalFixture.Plugin().GetEFT().PurchaseAsync(request);
+
+            Assert.Equal(AuthorizationStatus.Approved, response.AuthorizationStatus);
+        }
+
+        [Fact]
         public async Task A_purchase_that_times_out_sends_the_cancel_and_fails_with_the_timeout_code()
         {
-            IEFT eft = TerminalFixture.Plugin().GetEFT();
+            EAManagement plugin = TerminalFixture.Plugin();
+            await plugin.ValidateSettingsAsync();
+            var client = (Client)typeof(DAL).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin.dal);
+            client.Config.Timeout = 1000;
+            IEFT eft = plugin.GetEFT();
             var progress = new List<string>();
             eft.ProgressUpdate += progress.Add;
             var request = new PurchaseRequest { TransactionId = "SALE-T", AmountBreakdown = new AmountBreakdown { TotalAmount = 9m, CurrencyCode = CurrencyCode.EUR } };
