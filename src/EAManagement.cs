@@ -17,7 +17,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         /// This is true while the DAL holds no encryption details, which ValidateSettingsAsync uses
         /// to trigger a local reconnect.
         /// </summary>
-        public bool EncryptionEncryptionDetailsIsNull
+        public bool EncryptionDetailsIsNull
         {
             get
             {
@@ -223,7 +223,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                     throw new EAException(EAException.EAErrorCode.WrongConnectionSettings, $"ip, keyid or password is missing");
                 // Local settings pass the field checks but the connection has no encryption
                 // details yet, so it is rebuilt once.
-                if(EncryptionEncryptionDetailsIsNull)
+                if(EncryptionDetailsIsNull)
                 {
                     Logger.Log(LoggingLevel.Verbose, "wrong setting, reconnecting");
                     await TerminateAsync();

@@ -338,13 +338,13 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
         {
             Logger.Log(LoggingLevel.Info, "CustomerReceipt:\n");
 
-            return CreateDefultReceipt(adyenReceipt[1], new Receipt(Receipt.ReceiptType.Customer));
+            return CreateDefaultReceipt(adyenReceipt[1], new Receipt(Receipt.ReceiptType.Customer));
         }
 
         private Receipt CreateMerchantReceipt(PaymentReceipt[] adyenReceipt)
         {
             Logger.Log(LoggingLevel.Info, "MerchantReceipt:\n");
-            return CreateDefultReceipt(adyenReceipt[0], new Receipt(Receipt.ReceiptType.Merchant));
+            return CreateDefaultReceipt(adyenReceipt[0], new Receipt(Receipt.ReceiptType.Merchant));
         }
 
         /// <summary>
@@ -352,7 +352,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
         /// becomes the pair (Total, 10.00). A "name" or "value" key as the last token reads past
         /// the array end and is reported as "Could not parse receipt".
         /// </summary>
-        private Receipt CreateDefultReceipt(PaymentReceipt adyenReceipt, Receipt receipt)
+        private Receipt CreateDefaultReceipt(PaymentReceipt adyenReceipt, Receipt receipt)
         {
             string msg = string.Empty;
             string name = string.Empty;
