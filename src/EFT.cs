@@ -77,7 +77,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
 
                 TransactionResponse response = responseConstructor.ConstructTransactionResponse(result, TransactionType.Purchase);
                 // Fills in amount fields the terminal left empty, taking them from the request.
-                response = this.ValidateResponseData(response, (BaseRequest) purchaseRequest);
+                response = this.ValidateResponseData(response, purchaseRequest);
                 Logger.Log(LoggingLevel.Debug, response.ToString());
                 return response;
             }
@@ -430,9 +430,9 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             {
                 response.AmountBreakdown.TotalAmount = request.AmountBreakdown.TotalAmount;
             }
-            // Both 0 and 999 count as an unset currency. 999 is the same value
+            // Both 0 and XXX count as an unset currency. XXX is the same value
             // ValidateCurrencyCode rejects on input.
-            if (response.AmountBreakdown.CurrencyCode == 0 || (int)response.AmountBreakdown.CurrencyCode == 999)
+            if (response.AmountBreakdown.CurrencyCode == 0 || response.AmountBreakdown.CurrencyCode == CurrencyCode.XXX)
             {
                 response.AmountBreakdown.CurrencyCode = request.AmountBreakdown.CurrencyCode;
             }
@@ -513,7 +513,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         /// <param name="currencyCode"></param>
         private void ValidateCurrencyCode(CurrencyCode currencyCode)
         {
-            if ((int)currencyCode == 999)
+            if (currencyCode == CurrencyCode.XXX)
             {
                 Logger.Log(LoggingLevel.Error, "Currency code is missing");
                 throw new EFTArgumentException(EFTException.EFTErrorCode.MissingRequestData, ParamName.CurrencyCode, "Currency code is missing");

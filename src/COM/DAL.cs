@@ -198,8 +198,6 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                     HostDiagnosisFlag = true
                 };
 
-                SaleToPOIRequest saleToPoiDiagnosticsRequest = saleToPoiMessage;
-
                 // The diagnostics timeout holds for this request alone; the configured one is put
                 // back after it.
                 Client clientDiagnostics = client;
@@ -207,8 +205,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                 try
                 {
                     clientDiagnostics.Config.Timeout = timeout;
-                    PosPaymentCloudApi posPaymentCloudApiDiagnostics = new PosPaymentCloudApi(client);
-                    SaleToPOIResponse saleToPoiResponse = await ProcessTransactionAsync(saleToPoiDiagnosticsRequest, type);
+                    SaleToPOIResponse saleToPoiResponse = await ProcessTransactionAsync(saleToPoiMessage, type);
 
                     if (saleToPoiResponse.MessagePayload != null)
                     {

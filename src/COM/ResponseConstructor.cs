@@ -60,7 +60,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             {
                 if (adyenResponse.MessagePayload is TransactionStatusResponse && ((TransactionStatusResponse) adyenResponse.MessagePayload).RepeatedMessageResponse.RepeatedResponseMessageBody.ReversalResponse != null)
                 {
-                    var reversalResponse = (ReversalResponse)((TransactionStatusResponse)adyenResponse.MessagePayload).RepeatedMessageResponse.RepeatedResponseMessageBody.ReversalResponse;
+                    var reversalResponse = ((TransactionStatusResponse)adyenResponse.MessagePayload).RepeatedMessageResponse.RepeatedResponseMessageBody.ReversalResponse;
                     return ProcessVoidResponse(reversalResponse, TransactionType.Void);
                 }
                 var paymentResponse = ((TransactionStatusResponse) adyenResponse.MessagePayload).RepeatedMessageResponse.RepeatedResponseMessageBody.PaymentResponse;
