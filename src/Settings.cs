@@ -46,24 +46,24 @@ namespace MelveDex.Engine.Plugin.AdyenCom
 
         private static Boolean ValidateIP(object value)
         {
-            Logger.Log((LoggingLevel.Verbose), "Validating IP address");
-            string IPAdress = value.ToString();
+            Logger.Log(LoggingLevel.Verbose, "Validating IP address");
+            string ipAddress = value.ToString();
             //IP should be 4 unsigned integers separated by dot
-            if (string.IsNullOrWhiteSpace(IPAdress))
+            if (string.IsNullOrWhiteSpace(ipAddress))
             {
-                Logger.Log((LoggingLevel.Error), "IP address can't be empty");
+                Logger.Log(LoggingLevel.Error, "IP address can't be empty");
                 throw new ArgumentException("IP address can't be empty.");
             }
 
-            string[] integers = IPAdress.Split(new char[] { '.' });
+            string[] integers = ipAddress.Split(new char[] { '.' });
             if (integers.Length != 4)
             {
-                Logger.Log((LoggingLevel.Error), "IP address needs to be four integer values (0..254), separated by dots");
+                Logger.Log(LoggingLevel.Error, "IP address needs to be four integer values (0..254), separated by dots");
                 throw new ArgumentException("IP address needs to be four integer values (0..254), separated by dots.");
             }
             if (!integers.All(r => Byte.TryParse(r, out _)))
             {
-                Logger.Log((LoggingLevel.Error), "IP address needs to be four integer values (0..254), separated by dots");
+                Logger.Log(LoggingLevel.Error, "IP address needs to be four integer values (0..254), separated by dots");
                 throw new ArgumentException("IP address needs to be four integer values (0..254), separated by dots.");
             }
 
@@ -72,13 +72,13 @@ namespace MelveDex.Engine.Plugin.AdyenCom
 
         private static Boolean ValidateHostAddress(object value)
         {
-            Logger.Log((LoggingLevel.Verbose), "Validating IP address");
-            string IPAdress = value.ToString();
+            Logger.Log(LoggingLevel.Verbose, "Validating IP address");
+            string ipAddress = value.ToString();
             //IP should be 4 unsigned integers separated by dot
-            if (string.IsNullOrWhiteSpace(IPAdress))
+            if (string.IsNullOrWhiteSpace(ipAddress))
                 throw new ArgumentException("IP address can't be empty.");
 
-            string[] integers = IPAdress.Split(new char[] { '.' });
+            string[] integers = ipAddress.Split(new char[] { '.' });
             if (integers.Length != 4)
                 throw new ArgumentException("IP address needs to be four integer values (0..254), separated by dots.");
             if (!integers.All(r => Byte.TryParse(r, out _)))
@@ -91,7 +91,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             if (value.ToString().Length == 0)
             {
-                Logger.Log((LoggingLevel.Error), "Terminal ID must be set");
+                Logger.Log(LoggingLevel.Error, "Terminal ID must be set");
                 throw new ArgumentException("Terminal ID must be set.");
             }
             return true;
@@ -101,7 +101,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             if (value.ToString().Length == 0)
             {
-                Logger.Log((LoggingLevel.Error), "Merchant ID must be set");
+                Logger.Log(LoggingLevel.Error, "Merchant ID must be set");
                 throw new ArgumentException("Merchant ID must be set.");
             }
             return true;
@@ -111,7 +111,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             if (value.ToString().Length == 0)
             {
-                Logger.Log((LoggingLevel.Error), "Merchant ID must be set");
+                Logger.Log(LoggingLevel.Error, "Merchant ID must be set");
                 throw new ArgumentException("Merchant ID must be set.");
             }
             return true;
@@ -121,7 +121,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             if (!Enum.TryParse(type.ToString(), out ConnectionType _))
             {
-                Logger.Log((LoggingLevel.Error), "Could not parse type to ConnectionType, type: " + type.ToString());
+                Logger.Log(LoggingLevel.Error, "Could not parse type to ConnectionType, type: " + type.ToString());
                 throw new ArgumentException("Could not parse type to ConnectionType");
             }
             return true;
@@ -132,12 +132,12 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             string environment = value.ToString().ToUpper();
             if (environment.Length == 0)
             {
-                Logger.Log((LoggingLevel.Error), "Environment must be set");
+                Logger.Log(LoggingLevel.Error, "Environment must be set");
                 throw new ArgumentException("Environment must be set.");
             }
             if (!environment.Equals("TEST") && !environment.Equals("LIVE"))
             {
-                Logger.Log((LoggingLevel.Error), "Environment settings aren't right (LIVE/TEST)");
+                Logger.Log(LoggingLevel.Error, "Environment settings aren't right (LIVE/TEST)");
                 throw new ArgumentException("Environment settings aren't right (LIVE/TEST).");
             }
             return true;
@@ -147,7 +147,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             if (value.ToString().Length == 0)
             {
-                Logger.Log((LoggingLevel.Error), "API Key must be set");
+                Logger.Log(LoggingLevel.Error, "API Key must be set");
                 throw new ArgumentException("API Key must be set.");
             }
             return true;
@@ -160,7 +160,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 int timeout = Int32.Parse(value.ToString());
                 if (timeout < 0)
                 {
-                    Logger.Log((LoggingLevel.Error), "Timout must be a possitive number, timeout=" + timeout);
+                    Logger.Log(LoggingLevel.Error, "Timout must be a possitive number, timeout=" + timeout);
                     throw new ArgumentException("Timout must be a possitive number");
                 }
             }
@@ -170,7 +170,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             }
             catch (Exception ex)
             {
-                Logger.Log((LoggingLevel.Error), "Timout must be a number, message=" + ex.Message);
+                Logger.Log(LoggingLevel.Error, "Timout must be a number, message=" + ex.Message);
                 throw new ArgumentException("Timout must be a number");
             }
             return true;
