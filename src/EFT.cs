@@ -30,7 +30,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         /// <summary>
         /// Constructor
         /// </summary>        
-        public EFT(MelveDex.Engine.Domain.ExternalAccessoryManagement.IEAManagement eaManagement)
+        public EFT(IEAManagement eaManagement)
         {
             // Only the concrete EAManagement is accepted, because this class uses its
             // settingsService and dal members. Any other IEAManagement implementation fails here

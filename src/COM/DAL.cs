@@ -41,17 +41,17 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                     if (string.IsNullOrEmpty(apiKey))
                     {
                         Logger.Log(LoggingLevel.Error, "API key is missing, cannot establish connection");
-                        throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "API key is missing, cannot establish connection");
+                        throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "API key is missing, cannot establish connection");
                     }
                     if (string.IsNullOrEmpty(environment))
                     {
                         Logger.Log(LoggingLevel.Error, "Environment value is missing, cannot establish connection");
-                        throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Environment value is missing, cannot establish connection");
+                        throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Environment value is missing, cannot establish connection");
                     }
                     if (string.IsNullOrEmpty(merchantId))
                     {
                         Logger.Log(LoggingLevel.Error, "Merchant ID is missing, cannot establish connection");
-                        throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Merchant ID is missing, cannot establish connection");
+                        throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Merchant ID is missing, cannot establish connection");
                     }
                     config.Endpoint = "https://pal-" + environment.ToLower() + ".adyen.com/";
                     config.CloudApiEndPoint = "https://terminal-api-" + environment.ToLower() + ".adyen.com/sync";
@@ -66,19 +66,19 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                     if (string.IsNullOrEmpty(keyIdentifier))
                     {
                         Logger.Log(LoggingLevel.Error, "Identifier is missing, cannot establish connection");
-                        throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Identifier is missing, cannot establish connection");
+                        throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Identifier is missing, cannot establish connection");
                     }
 
                     if (string.IsNullOrEmpty(password))
                     {
                         Logger.Log(LoggingLevel.Error, "Password is missing, cannot establish connection");
-                        throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Password is missing, cannot establish connection");
+                        throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Password is missing, cannot establish connection");
                     }
 
                     if (string.IsNullOrEmpty(ipAddress))
                     {
                         Logger.Log(LoggingLevel.Error, "IP Address is missing, cannot establish connection");
-                        throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "IP Address is missing, cannot establish connection");
+                        throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "IP Address is missing, cannot establish connection");
                     }
 
                     encryptionCredentialDetails = new EncryptionCredentialDetails();
@@ -92,7 +92,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                 }
                 else
                 {
-                    throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.EXTERNALTERMINAL_UNKNOWN_TYPE, "Unknown Connection type: " + connectionType.ToString());
+                    throw new EAException(EAException.EAErrorCode.EXTERNALTERMINAL_UNKNOWN_TYPE, "Unknown Connection type: " + connectionType.ToString());
                 }
 
                 if (environment.Equals("LIVE"))
@@ -136,9 +136,9 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             {
                 if (ex is System.Net.WebException &&
                     ex.Message.Contains("The operation has timed out."))
-                    throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.RequestTimeout, string.Format("DAL exception {0}", ex), ex);
+                    throw new EAException(EAException.EAErrorCode.RequestTimeout, string.Format("DAL exception {0}", ex), ex);
 
-                throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_PROCESS_ERROR, string.Format("DAL exception {0}", ex), ex);
+                throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_PROCESS_ERROR, string.Format("DAL exception {0}", ex), ex);
 
             }
         }
@@ -164,7 +164,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             }
             catch (Exception ex)
             {
-                throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_PROCESS_ERROR, string.Format("DAL exception {0}", ex), ex);
+                throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_PROCESS_ERROR, string.Format("DAL exception {0}", ex), ex);
             }
         }
 
@@ -175,7 +175,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                 if (!ConnectionConfigSuccess)
                 {
                     Logger.Log(LoggingLevel.Error, "Configuration not successful, please check settings");
-                    throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Configuration not successful, please check settings");
+                    throw new EAException(EAException.EAErrorCode.PAYMENTTERMINAL_CONFIG_ERROR, "Configuration not successful, please check settings");
                 }
 
                 bool success = false;
@@ -230,7 +230,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                         }
                     }
                 }
-                catch (MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException ea)
+                catch (EAException ea)
                 {
                     Logger.Log(LoggingLevel.Error, "Exception thrown when sending Diagnostics request, message=" + ea.Message);
                     throw;
@@ -238,7 +238,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                 catch (Exception ex)
                 {
                     Logger.Log(LoggingLevel.Error, "Exception thrown when sending Diagnostics request, message=" + ex.Message);
-                    throw new MelveDex.Engine.Domain.ExternalAccessoryManagement.EAException(EAException.EAErrorCode.EXTERNALTERMINAL_UNREACHABLE, "Exception thrown when sending Diagnostics request, message=" + ex.Message, ex);
+                    throw new EAException(EAException.EAErrorCode.EXTERNALTERMINAL_UNREACHABLE, "Exception thrown when sending Diagnostics request, message=" + ex.Message, ex);
                 }
                 finally
                 {
