@@ -154,7 +154,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             try
             {
                 ConnectionStatus tempStatus = ConnectionStatus.Down;
-                // A failed first check is retried once with the same account code, 1000 timeout
+                // A failed first check is retried once with the same terminal code, 1000 timeout
                 // and connection type; only two failures report Terminated.
                 if (await dal.DiagnosticsAsync(settingsService.GetValueString(SettingType.PAYMENT_TERMINAL_CODE), 1000, connectionType))
                 {

@@ -8,7 +8,7 @@ using MelveDex.Engine.Domain.Services;
 namespace MelveDex.Engine.Plugin.AdyenCom.COM
 {
     /// <summary>
-    /// Builds the cloud terminal messages; every request goes through DefaultRequest, which stamps
+    /// Builds the terminal messages; every request goes through DefaultRequest, which stamps
     /// a new service ID and stores it in LastServiceId.
     /// </summary>
     internal class RequestConstructor
